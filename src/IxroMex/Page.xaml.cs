@@ -83,9 +83,9 @@ namespace IxroMex
         {
             if (!e.Cancelled)
             {
-                this.VideoResult.SetSource(e.Result);
                 CancelButton.IsEnabled = false;
                 VideoButton.IsEnabled = true;
+                this.VideoResult.SetSource(e.Result);
             }
         }
         private void PackageButton_Click(object sender, RoutedEventArgs e)

@@ -13,6 +13,7 @@ namespace IxroMex.Tests
     {
         private static readonly string Site = Path.Combine(AppContext.BaseDirectory, "../../../../../src/IxroMex.Web/");
         private static readonly string Started;
+        private static string served = Site;
 
         static PageTests()
         {
@@ -24,7 +25,7 @@ namespace IxroMex.Tests
                 while (true)
                 {
                     HttpListenerContext context = listener.GetContext();
-                    string file = Site + context.Request.Url.AbsolutePath;
+                    string file = served + context.Request.Url.AbsolutePath;
                     context.Response.StatusCode = File.Exists(file) ? 200 : 404;
                     context.Response.Close(File.Exists(file) ? File.ReadAllBytes(file) : [], false);
                 }
@@ -85,6 +86,10 @@ namespace IxroMex.Tests
                 return !page.VideoButton.IsEnabled && page.VideoResult.Stream == null;
             });
             Until(page => page.VideoPregress.Value == 100 && Holds(page.VideoResult.Stream, "halo3.wmv"));
+            served = Site + "Missing/";
+            Plugin.Enter("VideoButton");
+            Until(page => page.VideoButton.IsEnabled && !page.CancelButton.IsEnabled);
+            served = Site;
         }
 
         [Fact]
