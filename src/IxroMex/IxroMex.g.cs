@@ -15,9 +15,9 @@ namespace IxroMex
         internal Button XmlButton, ImageButton, VideoButton, CancelButton, PackageButton;
         internal TextBlock StringUrl, ImageUrl;
         internal TextBox StringResult;
-        internal ProgressBar VideoPregress, PackagePregress;
+        internal ProgressBar VideoProgress, PackageProgress;
         internal Image ImageResult, PackageResult;
-        internal MediaElement VideoResult, PackageResutl2;
+        internal MediaElement VideoResult, PackageResult2;
 
         private void InitializeComponent() { Application.LoadComponent(this, new Uri("/IxroMex;component/Page.xaml", UriKind.Relative)); }
     }

@@ -60,13 +60,13 @@ namespace IxroMex
                 videoclient.DownloadProgressChanged -= new DownloadProgressChangedEventHandler(videoclient_DownloadProgressChanged);
                 videoclient.OpenReadCompleted += new OpenReadCompletedEventHandler(videoclient_OpenReadCompleted);
                 videoclient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(videoclient_DownloadProgressChanged);
-                this.VideoPregress.Value = 0;
+                this.VideoProgress.Value = 0;
                 videoclient.OpenReadAsync(new Uri("halo3.wmv", UriKind.Relative));
             }
         }
         private void videoclient_DownloadProgressChanged(object sender, System.Net.DownloadProgressChangedEventArgs e)
         {
-            this.VideoPregress.Value = e.ProgressPercentage;
+            this.VideoProgress.Value = e.ProgressPercentage;
         }
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)
@@ -76,7 +76,7 @@ namespace IxroMex
                 videoclient.CancelAsync();
                 CancelButton.IsEnabled = false;        
                 VideoButton.IsEnabled = true;
-                this.VideoPregress.Value = 0;
+                this.VideoProgress.Value = 0;
             }
         }
         private void videoclient_OpenReadCompleted(object sender, OpenReadCompletedEventArgs e)
@@ -94,12 +94,12 @@ namespace IxroMex
             WebClient pkgclient = new WebClient();
             pkgclient.OpenReadCompleted += new OpenReadCompletedEventHandler(pkgclient_OpenReadCompleted); 
             pkgclient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(pkgclient_DownloadProgressChanged);
-            this.PackagePregress.Value = 0;
+            this.PackageProgress.Value = 0;
             pkgclient.OpenReadAsync(new Uri("Package.zip", UriKind.Relative));
         }
         private void pkgclient_DownloadProgressChanged(object sender, System.Net.DownloadProgressChangedEventArgs e)
         {
-            this.PackagePregress.Value = e.ProgressPercentage;
+            this.PackageProgress.Value = e.ProgressPercentage;
         }
         private void pkgclient_OpenReadCompleted(object sender, OpenReadCompletedEventArgs e)
         {
@@ -113,7 +113,7 @@ namespace IxroMex
                 this.PackageResult.Source = img;
                 name = "halo3.wmv";
                 StreamResourceInfo sr2 = Application.GetResourceStream(resourceStreamInfo, new Uri(name, UriKind.Relative));
-                this.PackageResutl2.SetSource(sr2.Stream);
+                this.PackageResult2.SetSource(sr2.Stream);
             }
         }
     }

@@ -53,8 +53,8 @@ namespace IxroMex.Tests
         public void StartShowsThePageThatPageXamlDescribes()
         {
             Assert.Equal("XmlButton: enabled\nImageButton: enabled\nVideoButton: enabled\nCancelButton: disabled\nPackageButton: enabled\n"
-                + "StringUrl: Data.xml\nImageUrl: IMG_5011.JPG\nStringResult: \nVideoPregress: 0\nPackagePregress: 0\n"
-                + "ImageResult: \nPackageResult: \nVideoResult: \nPackageResutl2: \n", Started);
+                + "StringUrl: Data.xml\nImageUrl: IMG_5011.JPG\nStringResult: \nVideoProgress: 0\nPackageProgress: 0\n"
+                + "ImageResult: \nPackageResult: \nVideoResult: \nPackageResult2: \n", Started);
         }
 
         [Fact]
@@ -78,14 +78,14 @@ namespace IxroMex.Tests
             {
                 page.VideoButton.OnClick();
                 page.CancelButton.OnClick();
-                return page.VideoButton.IsEnabled && !page.CancelButton.IsEnabled && page.VideoPregress.Value == 0;
+                return page.VideoButton.IsEnabled && !page.CancelButton.IsEnabled && page.VideoProgress.Value == 0;
             });
             Until(page =>
             {
                 page.VideoButton.OnClick();
                 return !page.VideoButton.IsEnabled && page.VideoResult.Stream == null;
             });
-            Until(page => page.VideoPregress.Value == 100 && Holds(page.VideoResult.Stream, "halo3.wmv"));
+            Until(page => page.VideoProgress.Value == 100 && Holds(page.VideoResult.Stream, "halo3.wmv"));
             served = Site + "Missing/";
             Plugin.Enter("VideoButton");
             Until(page => page.VideoButton.IsEnabled && !page.CancelButton.IsEnabled);
@@ -96,8 +96,8 @@ namespace IxroMex.Tests
         public void PackageTabTakesTheImageAndTheVideoOutOfTheZip()
         {
             Plugin.Enter("PackageButton");
-            Until(page => page.PackagePregress.Value == 100 && Holds((page.PackageResult.Source as BitmapImage)?.Stream, "IMG_5011.JPG")
-                && Holds(page.PackageResutl2.Stream, "halo3.wmv"));
+            Until(page => page.PackageProgress.Value == 100 && Holds((page.PackageResult.Source as BitmapImage)?.Stream, "IMG_5011.JPG")
+                && Holds(page.PackageResult2.Stream, "halo3.wmv"));
         }
 
         [Fact]
